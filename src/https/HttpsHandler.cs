@@ -259,10 +259,10 @@ namespace com.branovik.agent.module.tunnel_target.https
                     System.Net.Sockets.SocketException socketExp = e.InnerException as System.Net.Sockets.SocketException;
                     if (socketExp != null)
                     {
-                        // Socket errors 10060 and 10035 come from the 50 ms receive timeout or a
-                        // non-blocking read with no data; the loop keeps polling instead of
-                        // ending.
-                        if (socketExp.ErrorCode == 10060 || socketExp.ErrorCode == 10035)//Known Socket exceptions keep waiting
+                        // TimedOut and WouldBlock come from the 50 ms receive timeout or a
+                        // non-blocking read with no data (10060/10035 on Windows, errno values on
+                        // Linux); the loop keeps polling instead of ending.
+                        if (socketExp.SocketErrorCode == System.Net.Sockets.SocketError.TimedOut || socketExp.SocketErrorCode == System.Net.Sockets.SocketError.WouldBlock)//Known Socket exceptions keep waiting
                         {
                             rethrow = false;
                         }

@@ -1,8 +1,6 @@
 namespace com.branovik.agent.module.tunnel_target.https
 {
-    using nHTTPd_minimal = com.branovik.agent.module.tunnel_target.nHTTPd_minimal;
     using PropertiesLoader = com.branovik.agent.module.tunnel_common.io.TunnelProperties;
-    using IRequestContext = com.branovik.agent.module.tunnel_target.nHTTPd_minimal.IRequestContext;
     using TextWriter = System.IO.TextWriter;
     using System.IO;
     using TunnelData = com.branovik.agent.module.tunnel_common.session.TunnelData;
@@ -10,40 +8,28 @@ namespace com.branovik.agent.module.tunnel_target.https
     using Session = com.branovik.agent.module.tunnel_common.session.Session;
     using Stream = System.IO.Stream;
 
-    using IConsumer = com.branovik.agent.module.tunnel_common.queue.IConsumer;
     using Timer = System.Timers.Timer;
     using Console = System.Console;
 
     using System;
 
     using System.IO.Compression;
-    using TargetSessionManager = com.branovik.agent.module.tunnel_target.common.TargetSessionManager;
-    using HandleWebRequestException = com.branovik.agent.module.tunnel_common.Exceptions.HandleWebRequestException;
-    using InputStreamDataConsumer = com.branovik.agent.module.tunnel_common.queue.InputStreamDataConsumer;
-    using PrefHttpRequestHeader = com.branovik.agent.module.tunnel_common.http.PrefHttpRequestHeader;
-    using DataSocket = com.branovik.agent.module.tunnel_common.io.DataSocket;
-    using Dataparser = com.branovik.agent.module.tunnel_common.io.Dataparser;
     using HttpResponseWrapper = com.branovik.agent.module.tunnel_common.http.HttpResponseWrapper;
     using Socket = System.Net.Sockets.Socket;
     using MemoryStream = System.IO.MemoryStream;
 
-    using TargetSession = com.branovik.agent.module.tunnel_target.common.TargetSession;
-    using Define = com.branovik.agent.module.tunnel_common.util.Define;
     using log4net;
     using TunnelLogger = com.branovik.agent.module.tunnel_common.util.TunnelLogger;
 
     using NetworkStream = System.Net.Sockets.NetworkStream;
     using InetAddress = System.Net.IPAddress;
 
-    using SessionMsgHandler = com.branovik.agent.module.tunnel_common.session.SessionMsgHandler;
-    using TunnelCountManager = com.branovik.agent.module.tunnel_common.session.TunnelCountManager;
     using TunnelDataUtil = com.branovik.agent.module.tunnel_common.session.TunnelDataUtil;
     using RemoteCertificateValidationCallback = System.Net.Security.RemoteCertificateValidationCallback;
     using SslProtocols = System.Security.Authentication.SslProtocols;
     using List = System.Collections.Generic.List<object>;
 
     using Thread = System.Threading.Thread;
-    using com.branovik.agent.module.tunnel_common.profiling;
 
     public class TargetHttps : TargetHttpsImpl
     {
@@ -82,6 +68,157 @@ namespace com.branovik.agent.module.tunnel_target.https
 
             TargetHttps t = new TargetHttps(p);
             t.start();
+        }
+    }
+
+    /// <summary>
+    /// The HTTPS target: registers with the relay server (SERVER_URL), then polls it. Its replies
+    /// are handed, in arrival order, through an HttpDataConsumer to a router: an HttpsHandler that
+    /// is never started, whose processResponse starts and feeds each session's own HttpsHandler.
+    /// </summary>
+    public class TargetHttpsImpl : ITargetHttps, com.branovik.agent.module.tunnel_common.interfaces.ITunnel
+    {
+        private static TunnelLogger logger = new TunnelLogger(LogManager.GetLogger(typeof(TargetHttpsImpl)));
+
+        private readonly PropertiesLoader tunnelProperties;
+        private HttpsHandler router;
+        private HttpDataConsumer dataConsumer;
+        private HttpDataSubmitter dataSubmitter;
+        private volatile bool registeredWithServer = false;
+        private volatile bool stopped = false;
+
+        public TargetHttpsImpl(PropertiesLoader IN_propertiesLoader)
+        {
+            tunnelProperties = IN_propertiesLoader;
+        }
+
+        public TargetIdentification TargetIdentification
+        {
+            get { return new TargetIdentification(tunnelProperties.getTARGET_UUID()); }
+        }
+
+        public PropertiesLoader PropertiesLoader
+        {
+            get { return tunnelProperties; }
+        }
+
+        public DateTime LastUpdated
+        {
+            get { return com.branovik.agent.module.tunnel_common.session.SessionManager.Instance.LastUpdated; }
+        }
+
+        /// <summary>
+        /// Queues the REGISTER call; TargetRegistrationObserver starts the polling on its answer.
+        /// </summary>
+        public void start()
+        {
+            router = new HttpsHandler(new Session(tunnelProperties.getTARGET_UUID()), com.branovik.agent.module.tunnel_common.session.SessionManager.Instance, tunnelProperties);
+            dataConsumer = new HttpDataConsumer(router);
+            dataSubmitter = new HttpDataSubmitter(tunnelProperties.getTARGET_UUID());
+            TargetDataSubmitter registration = new TargetDataSubmitter(new TunnelData(TunnelData.REGISTER, 0, null, null), this);
+            registration.register1(new TargetRegistrationObserver(registration, this));
+            logger.Info("Target " + tunnelProperties.getTARGET_UUID() + " registering with " + tunnelProperties.ServerUrl);
+            dataSubmitter.Add(registration);
+        }
+
+        public void startReceivingHTTPSPackets()
+        {
+            TargetHttpsRequestSender requestSender = new TargetHttpsRequestSender(this);
+            requestSender.register1(new TargetHttpsRequestSenderObsr(requestSender, this));
+            Thread poller = new Thread(new System.Threading.ThreadStart(requestSender.run));
+            poller.Name = "TargetHttpsRequestSender";
+            poller.Start();
+        }
+
+        public void setRegisteredWithServer(bool registrationWithServer)
+        {
+            registeredWithServer = registrationWithServer;
+        }
+
+        public void processResponse(Object response)
+        {
+            dataConsumer.Add((HttpResponseWrapper)response);
+        }
+
+        /// <summary>
+        /// Ends the polling and the workers, then shuts this target's sessions down on a thread of
+        /// their own, as each may still have a CLOSE to send.
+        /// </summary>
+        public void stop()
+        {
+            lock (this)
+            {
+                if (stopped)
+                    return;
+                stopped = true;
+            }
+            logger.Info("Stopping HTTPS target " + tunnelProperties.getTARGET_UUID());
+            com.branovik.agent.module.tunnel_common.TunnelManager.Instance.UnRegister(this);
+            // The workers wait on their queues; the null entry wakes them to see the stop.
+            if (dataSubmitter != null)
+            {
+                dataSubmitter.Shutdown();
+                dataSubmitter.Add(null);
+            }
+            if (dataConsumer != null)
+            {
+                dataConsumer.Shutdown();
+                dataConsumer.Add(null);
+            }
+            Thread stoppingThread = new Thread(new System.Threading.ThreadStart(shutdownSessions));
+            stoppingThread.Name = "ThreadWhichStopsHTTPSTunnel";
+            stoppingThread.Start();
+        }
+
+        private void shutdownSessions()
+        {
+            foreach (Session session in com.branovik.agent.module.tunnel_common.session.SessionManager.Instance.SessionList)
+            {
+                HttpsHandler handler = session.Handler as HttpsHandler;
+                if (handler != null && handler.PropertiesLoader == tunnelProperties)
+                    handler.shutdown();
+            }
+        }
+
+        public bool isStarted()
+        {
+            return registeredWithServer;
+        }
+
+        public bool isStopped()
+        {
+            return stopped;
+        }
+
+        public TunnelLogger getLogger()
+        {
+            return logger;
+        }
+
+        public void createResponse(sbyte[] buffer, int dataSize, Session session)
+        {
+            router.createResponse(buffer, dataSize, session);
+        }
+
+        public void endAllSession(Session session)
+        {
+            session.Handler.shutdown();
+        }
+
+        public void startSessionWithApplication(Session session)
+        {
+            session.Handler.start();
+        }
+
+        /// <summary>
+        /// A session's HttpsHandler takes its next data itself.
+        /// </summary>
+        public void checkNextData(Session session)
+        {
+        }
+
+        public void submitDataToApplication(Session session)
+        {
         }
     }
 

@@ -18,7 +18,6 @@ namespace com.branovik.agent.module.tunnel_target.udp
 
     using Thread = System.Threading.Thread;
     using log4net;
-    using com.branovik.agent.module.tunnel_common.profiling;
 
     /// <summary>
     /// Target side of a UDP tunnel. Control packets are handled by the UDP helper, while open, send
@@ -126,6 +125,7 @@ namespace com.branovik.agent.module.tunnel_target.udp
                 // in it too. Shutdown therefore filters by RemoteControlTaskId.
                 sessionManager = SessionManager.Instance;
                 udpCommonUtil = new UDPCommonUtil(udpSockets, threadPool, handShakeAddresses, tunnelDataEncryptor, encryptionType);
+                udpCommonUtil.isAckingEnabled = tunnelProperties.UdpAcking;
                 targetImplCommon = new TargetImplCommon(threadPool, tunnelProperties, sessionManager);
                 
                 startReceivingUDPPackets();
