@@ -36,10 +36,5 @@ namespace com.branovik.agent.module.tunnel_common
         {
             return "Web".Equals(remoteControlType) ? ApplicationType.Web : ApplicationType.Other;
         }
-
-        public override string ToString()
-        {
-            return Type + ":" + TaskId + ":" + Application;
-        }
     }
 }

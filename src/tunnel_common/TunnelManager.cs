@@ -33,16 +33,5 @@ namespace com.branovik.agent.module.tunnel_common
                 tunnels.Remove(tunnel);
             }
         }
-
-        public ITunnel[] Tunnels
-        {
-            get
-            {
-                lock (tunnels)
-                {
-                    return tunnels.ToArray();
-                }
-            }
-        }
     }
 }

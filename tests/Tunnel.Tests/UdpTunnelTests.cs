@@ -57,7 +57,8 @@ namespace Tunnel.Tests
             IPEndPoint remoteEndPoint = remote.startUdp(Loopback(udpSocket), KEY, 0, acking);
             TargetUDPImpl target = Target(application.Port, acking, "0", udpSocket, remoteEndPoint);
             target.start();
-            Helpers.WaitUntil(target.isStarted);
+            RemoteSide started = remote;
+            Helpers.WaitUntil(() => target.isStarted() && started.UDPCommonUtil.getUDPHandShakePacketProcessor.isActive);
             return target;
         }
 
