@@ -48,7 +48,9 @@ namespace com.branovik.agent.module.tunnel_common.io
                     int size = stream.Read(readBuffer, 0, readBuffer.Length);
                     if (size <= 0 || Broken)
                         break;
-                    Data = SupportClass.ToSByteArray(readBuffer);
+                    sbyte[] data = new sbyte[size];
+                    System.Buffer.BlockCopy(readBuffer, 0, data, 0, size);
+                    Data = data;
                     Size = size;
                     observer.update();
                 }
