@@ -163,7 +163,10 @@ namespace RemoteSideStub
         public IPEndPoint startUdp(IPEndPoint target, string key, int viewerPort, bool acking)
         {
             UDPSocket udpSocket = new UDPSocket();
-            udpSocket.addUDPDataSocket(new SupportClass.UdpClientSupport(0));
+            SupportClass.UdpClientSupport datagramSocket = new SupportClass.UdpClientSupport(0);
+            datagramSocket.Client.ReceiveBufferSize = 999999999;
+            datagramSocket.Client.SendBufferSize = 999999999;
+            udpSocket.addUDPDataSocket(datagramSocket);
             UDPHandShakeAddresses addresses = new UDPHandShakeAddresses();
             addresses.addDestinationAddress(target);
             encryptor = new Encryption(SupportClass.ToByteArray(key)).TunnelDataEncryptor;
